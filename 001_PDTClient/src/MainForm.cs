@@ -140,7 +140,7 @@ namespace PDTClient
             // Response timeout used when the settings file has no Timeouts/Response entry.
             int ProviderTimeout = 90;
             this.lblVer.Text = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            string TempPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string TempPath = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             if (System.IO.File.Exists("\\Application\\settings.xml"))
             {
                 System.IO.File.Copy("\\Application\\settings.xml", TempPath + "\\settings.xml", true);
