@@ -1365,14 +1365,14 @@ namespace PDTClient
 											PDTDevice.WaitBarcodeScan();
 										}));
 									}
-									InputMode = InputMode.Scan;
+									InputMode |= InputMode.Scan;
 									break;
 
 								case "INPUT":
-									// Ввод текста 
+									// Ввод текста; the scanner is started too, so a scan is appended to the field
 									MakeInput();
 									InputMode = InputMode.Edit;
-									break;
+									goto case "WAITSCAN";
 							}
 							break;
 
