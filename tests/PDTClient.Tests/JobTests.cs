@@ -238,7 +238,12 @@ namespace PDTClient.Tests
                 }
                 object[] Alpha = Tip(t, "DrawAlpha");
                 Assert.Equal(new object[] { "123", true }, new[] { Alpha[0], Alpha[4] });
-                Assert.Equal("WiFi", Tip(t, "DrawWiFi")[0]);
+                foreach (var Link in new[] { Tuple.Create("10.0.0.5", true, PDTUI.BackGreenColor), Tuple.Create("0.0.0.0", true, PDTUI.BackYellowColor),
+                    Tuple.Create("0.0.0.0", false, PDTUI.BackRedColor) })
+                {
+                    t.Form.Invoke(new Action(() => { Field(t.Form, "IP", Link.Item1); Field(t.Form, "WLAN", Link.Item2); }));
+                    Assert.Same(Link.Item3, Tip(t, "DrawWiFi")[2]);
+                }
                 using (Bitmap Shot = new Bitmap(240, 320))
                 using (Graphics g = Graphics.FromImage(Shot))
                 {
@@ -294,6 +299,35 @@ namespace PDTClient.Tests
             finally
             {
                 Device.Terminate();
+            }
+        }
+
+        [Fact]
+        public void Provider_SendsMarkersInBase64AndReplaysTheLastStepOnRetry()
+        {
+            using (Server s = new Server())
+            {
+                PDTProvider Provider = new PDTProvider("PDTProvider");
+                Assert.True(Provider.Open("T1", s.Url, 5));
+                string Name, Value;
+                s.Replies.Add(Server.Step("TEXT\tA+B"));
+                Assert.True(Provider.Execute(ExecuteModes.Root));
+                Assert.True(Provider.Read(out Name, out Value));
+                Assert.Equal("TEXT A+B", Name + " " + Value);
+                Assert.False(Provider.Read(out Name, out Value));
+                Assert.True(Provider.SetVariable("V", ">>> ё"));
+                s.Replies.Add(Server.Step());
+                Assert.True(Provider.Execute(ExecuteModes.Next));
+                s.Replies.Add(Server.Step());
+                Assert.True(Provider.Execute(ExecuteModes.Stable));
+                s.Replies.Add(Server.Step("TEXT\tlast"));
+                Assert.True(Provider.Execute(ExecuteModes.Timer));
+                Assert.Equal(new[] { "NEXT ", "V=>>> ё", "NEXT 2", "NEXT 0", "TIMER 3" }, Enumerable.Range(0, 5).Select(i => s.Next()));
+                Assert.True(Provider.Read(out Name, out Value));
+                Assert.True(Provider.Execute(ExecuteModes.Retry));
+                Assert.True(Provider.Read(out Name, out Value));
+                Assert.Equal("last", Value);
+                Assert.Empty(s.Requests);
             }
         }
     }

@@ -149,6 +149,11 @@ namespace PDTClient.Tests
             return Owner.GetType().GetField(Name, Private).GetValue(Owner);
         }
 
+        public static void Field(object Owner, string Name, object Value)
+        {
+            Owner.GetType().GetField(Name, Private).SetValue(Owner, Value);
+        }
+
         public object Call(object Owner, string Name, params object[] Args)
         {
             return Form.Invoke(new Func<object>(() => Owner.GetType().GetMethod(Name, Private).Invoke(Owner, Args)));
