@@ -340,8 +340,9 @@ namespace PDTClient
                     }
                     else
                     {
-                        // PDTHandler is created last, only when the provider opened; key, scan and
-                        // paint handlers call it without a null check.
+                        // PDTHandler is created last, only when the provider opened; key and paint
+                        // handlers call it without a null check, the scan handler skips a scan
+                        // that comes while the provider's error is shown.
                         this.PDTHandler = new PDTClient.PDTHandler(this, this.PDTDevice, this.PDTProvider, new EventHandler(this.OnTimerTick));
                     }
                 }
@@ -408,7 +409,8 @@ namespace PDTClient
             (
                 () =>
                 {
-                    this.PDTHandler.DoBarcodeScan(e.Barcode);
+                    if (this.PDTHandler != null)
+                        this.PDTHandler.DoBarcodeScan(e.Barcode);
                 }
             ));
         }

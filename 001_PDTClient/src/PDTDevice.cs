@@ -102,7 +102,7 @@ namespace PDTClient
         if (pdtDevice == null)
           Result = false;
         else
-          Result = (Boolean)mInitialize.Invoke(pdtDevice, null);
+          Result = Result && (Boolean)mInitialize.Invoke(pdtDevice, null);
       }
       catch
       { Result = false; }
@@ -182,7 +182,7 @@ namespace PDTClient
       add
       {
         // Adding the same handler twice is ignored, since the table can hold it only once.
-        if (eBarcodeScan != null && Handlers.ContainsKey(value) == false)
+        if (eBarcodeScan != null && pBarcodeArg != null && Handlers.ContainsKey(value) == false)
         {
           // The driver raises its event with its own argument type; the wrapper reads Barcode by
           // reflection and re-raises it with this object as sender.
@@ -209,7 +209,7 @@ namespace PDTClient
     {
       add
       {
-        if (eAlphaPress != null && Handlers.ContainsKey(value) == false)
+        if (eAlphaPress != null && pAlphaModeArg != null && Handlers.ContainsKey(value) == false)
         {
           Delegate d = new EventHandler<EventArgs>
             (

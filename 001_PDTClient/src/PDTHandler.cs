@@ -597,6 +597,7 @@ namespace PDTClient
 					StringFormat.Alignment = StringAlignment.Center;
 					StringFormat.LineAlignment = StringAlignment.Center;
 					KeyGraphics.DrawString(KeyPressChar.ToString().ToUpper(), PDTUI.FontKey, PDTUI.ForeColor, Rect, StringFormat);
+					StringFormat.Dispose();
 
 					int X = (this.Form.Width - KeyPress.Width) / 2;
 					// The overlay is centred horizontally and placed two thirds of the way down

@@ -161,6 +161,7 @@ namespace PDTClient {
 							if(Field.Text.Length > 0 && Field.ForeColor != null) {
 								Screenshot.DrawString(Field.Text.Substring(Field.Offset), Field.Font, Field.ForeColor, Area, FieldFormat);
 							}
+							FieldFormat.Dispose();
 							if(Field.UnderlineColor != null) {
 								Screenshot.DrawLine(Field.UnderlineColor, Area.Left, Area.Bottom, Area.Right, Area.Bottom);
 							}

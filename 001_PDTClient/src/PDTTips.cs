@@ -53,7 +53,7 @@ namespace PDTClient
         if (Timeout == false)
           Visibility = 1;
         else
-          if (Timeout == true && Visibility > 0)
+          if (Timeout == true && Visibility >= 0)
             Visibility = -3;
         Rectangle TipRect = new Rectangle(0, 0, Bitmap.Width, Bitmap.Height);
         g.FillRectangle(TipBackColor, TipRect);
@@ -61,6 +61,7 @@ namespace PDTClient
         sf.Alignment = StringAlignment.Center;
         sf.LineAlignment = StringAlignment.Center;
         g.DrawString(Text, TipFont, TipForeColor, TipRect, sf);
+        sf.Dispose();
       }
     }
 

@@ -81,7 +81,7 @@ namespace PDTClient
       if (DefFont != null)
         Font = DefFont;
       else
-        Font = new Font("Timer New Roman", 12, FontStyle.Regular);
+        Font = new Font("Times New Roman", 12, FontStyle.Regular);
       // Derived fonts reuse the base font's name, so a fallback font name that is not installed
       // carries over to all of them.
       FontAlt = new Font(Font.Name, Font.Size, FontStyle.Bold);
@@ -107,10 +107,10 @@ namespace PDTClient
       // Without this guard, calling Dispose before Load would throw on the null fields.
       if (IsLoaded == false)
         return;
-      // FontTip is created in Load but not disposed here.
       Font.Dispose();
       FontAlt.Dispose();
       FontKey.Dispose();
+      FontTip.Dispose();
       ForeColor.Dispose();
       BackColor.Dispose();
       BackAltColor.Dispose();

@@ -176,6 +176,9 @@ namespace PDTClient.Tests
             Assert.True(Tips.GoOut() && Tips.GoOut() && Tips.GoOut());
             Assert.False(Tip.Visible);
             Assert.False(Tips.GoOut());
+            // A new text shows a hidden tip again, and it fades once more.
+            Tip.Update();
+            Assert.True(Tip.Visible && Tips.GoOut());
             Alarm = true;
             Tip.Update();
             Assert.False(Tips.GoOut());
