@@ -163,10 +163,11 @@ namespace PDTProvider
             Stream dataStream = null;
             StreamReader sr = null;
 
-            // The value is sent as Base64 of its UTF-8 bytes to match the SET_64 method. The name
-            // goes into the query string as it is.
+            // The value is sent as Base64 of its UTF-8 bytes to match the SET_64 method, escaped so
+            // that '+' and '/' reach the server unchanged. The name goes into the query string as
+            // it is.
             byte[] buffer = Encoding.UTF8.GetBytes(Value);
-            Value = Convert.ToBase64String(buffer);
+            Value = Uri.EscapeDataString(Convert.ToBase64String(buffer));
 
             try
             {

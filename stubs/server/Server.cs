@@ -48,7 +48,8 @@ namespace PDTServer
         }
 
         /// <summary>
-        /// The values arrive in double quotes and are not form-encoded: a '+' stays a '+'.
+        /// The values arrive in double quotes and are read as a form, as the warehouse server reads
+        /// them: a '+' is a space.
         /// </summary>
         static Dictionary<string, string> Query(string url)
         {
@@ -58,7 +59,7 @@ namespace PDTServer
                 foreach (string pair in url.Substring(start + 1).Split('&'))
                 {
                     string[] item = pair.Split(new char[] { '=' }, 2);
-                    query[item[0]] = item.Length > 1 ? Uri.UnescapeDataString(item[1]).Trim('"') : string.Empty;
+                    query[item[0]] = item.Length > 1 ? WebUtility.UrlDecode(item[1]).Trim('"') : string.Empty;
                 }
             return query;
         }

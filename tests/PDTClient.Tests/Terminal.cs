@@ -18,8 +18,10 @@ using Xunit;
 namespace PDTClient.Tests
 {
     /// <summary>
-    /// The test's own warehouse server on 127.0.0.1: it records each request and answers NEXT and
-    /// TIMER with the replies queued by the test, SET_64 with success.
+    /// The test's own warehouse server on 127.0.0.1: it reads the query as a form, as the warehouse
+    /// server does ('+' is a space), records each request and answers NEXT and TIMER with the
+    /// replies queued by the test, SET_64 with success, or with an error when the value is not
+    /// Base64.
     /// </summary>
     internal sealed class Server : IDisposable
     {
@@ -59,11 +61,12 @@ namespace PDTClient.Tests
                 catch { return; }
                 Dictionary<string, string> Query = Context.Request.RawUrl.Split('?')[1].Split('&')
                     .Select(p => p.Split(new[] { '=' }, 2))
-                    .ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]).Trim('"'));
+                    .ToDictionary(p => p[0], p => WebUtility.UrlDecode(p[1]).Trim('"'));
                 lock (Terminals) Terminals.Add(Query["Terminal"]);
                 string Reply = Step();
                 if (Query["Method"] == "SET_64")
-                    Requests.Add(Query["Name"] + "=" + Encoding.UTF8.GetString(Convert.FromBase64String(Query["Value"])));
+                    try { Requests.Add(Query["Name"] + "=" + Encoding.UTF8.GetString(Convert.FromBase64String(Query["Value"]))); }
+                    catch (FormatException) { Requests.Add(Query["Name"] + " rejected"); Reply = Fail(-1); }
                 else
                 {
                     Requests.Add(Query["Method"] + " " + Query["Marker"]);
