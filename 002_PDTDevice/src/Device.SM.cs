@@ -71,10 +71,11 @@ namespace PDTDevice {
             }
             try {
                 WLAN = new WLAN(FusionAccessType.THIN);
-                // Only the first adapter is watched. If there is none, the signal stays POOR and
-                // WLANActive reports true.
+                // Only the first adapter is watched. If there is none, the signal is NONE and
+                // WLANActive reports false.
                 WLAN.Adapters[0].SignalQualityChanged += new Adapter.SignalQualityHandler(OnSignalChanged);
             } catch { 
+                SignalQuality = Adapter.SignalQualityRange.NONE;
             }
             return rc;
         }
@@ -157,9 +158,12 @@ namespace PDTDevice {
                         Reader.Decoders.EnableAll();
                     }
                     // Names are matched to DecoderTypes ignoring case and spaces. An unknown name
-                    // throws, and the catch skips it together with every name after it.
+                    // throws and is skipped; the names after it still apply.
                     foreach (string buf in Name.Split(new Char[] { ',' })) {
-                        Reader.Decoders.SetEnabled((DecoderTypes)Enum.Parse(typeof(DecoderTypes), buf.Trim(), true), Enabled);
+                        try {
+                            Reader.Decoders.SetEnabled((DecoderTypes)Enum.Parse(typeof(DecoderTypes), buf.Trim(), true), Enabled);
+                        } catch {
+                        }
                     }
                 }
             }

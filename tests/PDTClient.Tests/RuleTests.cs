@@ -187,7 +187,7 @@ namespace PDTClient.Tests
         }
 
         [Fact]
-        public void Device_SelectsDecodersByNameUpToAnUnknownOne()
+        public void Device_SelectsDecodersByNameSkippingAnUnknownOne()
         {
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Terminal).TypeHandle);
             PDTDevice Device = new PDTDevice("PDTDevice.SM");
@@ -195,7 +195,7 @@ namespace PDTClient.Tests
             object Decoders = ((Symbol.Barcode.Reader)Field(Field(Device, "pdtDevice"), "Reader")).Decoders;
             Func<string> Enabled = () => string.Join(",", ((System.Collections.Generic.IEnumerable<Symbol.Barcode.DecoderTypes>)Field(Decoders, "Enabled")).OrderBy(d => d));
             Device.Decoder("upca, BOGUS, EAN13", true);
-            Assert.Equal("UPCA", Enabled());
+            Assert.Equal("UPCA,EAN13", Enabled());
             Device.Decoder("ALL", false);
             Assert.Equal("", Enabled());
             Device.Decoder("code39,ean8", false);
