@@ -1,5 +1,5 @@
 // Stand-in for the handheld's scanner, keypad and WLAN SDK, which no registry serves (a device,
-// not rebuilt). It holds only what 002_PDTDevice/src/Device.SM.cs calls. The scanner reads the
+// not rebuilt). It holds only what PDTDevice/src/Device.SM.cs calls. The scanner reads the
 // process's standard input: each line is one scanned barcode.
 using System;
 using System.Collections.Generic;
