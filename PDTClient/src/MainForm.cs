@@ -197,8 +197,8 @@ namespace PDTClient
                 // Provider is required: a missing node or attribute throws here and the outer
                 // catch marks the load as failed.
                 System.Xml.XmlNode node = Settings.SelectSingleNode("/settings/Provider");
-                this.ProviderDll = ((System.Xml.XmlAttributeCollection)node.Attributes)["dll"].Value;
-                this.ProviderUrl = ((System.Xml.XmlAttributeCollection)node.Attributes)["url"].Value;
+                this.ProviderDll = node.Attributes["dll"].Value;
+                this.ProviderUrl = node.Attributes["url"].Value;
                 // Font is optional; DefFont stays null unless both a name and a positive size were
                 // read.
                 try

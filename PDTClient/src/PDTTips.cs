@@ -103,8 +103,7 @@ namespace PDTClient
 
     public PDTTip Add(DrawTipHandler OnDrawTip)
     {
-      Bitmap T = new Bitmap(TipWidth, TipHeight);
-      PDTTip P = new PDTTip(T, OnDrawTip);
+      PDTTip P = new PDTTip(new Bitmap(TipWidth, TipHeight), OnDrawTip);
       Tips.Add(P);
       return P;
     }
