@@ -140,29 +140,29 @@ namespace PDTClient
             // Response timeout used when the settings file has no Timeouts/Response entry.
             int ProviderTimeout = 90;
             this.lblVer.Text = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            string TempPath = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+            string AssemblyFolder = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             if (System.IO.File.Exists("\\Application\\settings.xml"))
             {
-                System.IO.File.Copy("\\Application\\settings.xml", TempPath + "\\settings.xml", true);
+                System.IO.File.Copy("\\Application\\settings.xml", AssemblyFolder + "\\settings.xml", true);
             }
             else if (System.IO.File.Exists("\\System\\settings.xml"))
             {
-                System.IO.File.Copy("\\System\\settings.xml", TempPath + "\\settings.xml", true);
+                System.IO.File.Copy("\\System\\settings.xml", AssemblyFolder + "\\settings.xml", true);
             }
             else if (System.IO.File.Exists("\\Flash Disk\\settings.xml"))
             {
-                System.IO.File.Copy("\\Flash Disk\\settings.xml", TempPath + "\\settings.xml", true);
+                System.IO.File.Copy("\\Flash Disk\\settings.xml", AssemblyFolder + "\\settings.xml", true);
             }
             else if (System.IO.File.Exists("\\FlashDisk\\settings.xml"))
             {
-                System.IO.File.Copy("\\FlashDisk\\settings.xml", TempPath + "\\settings.xml", true);
+                System.IO.File.Copy("\\FlashDisk\\settings.xml", AssemblyFolder + "\\settings.xml", true);
             }
             string Decoders = string.Empty;
             bool Success = true;
             System.Xml.XmlDocument Settings = new System.Xml.XmlDocument();
             try
             {
-                Settings.Load(TempPath + "\\settings.xml");
+                Settings.Load(AssemblyFolder + "\\settings.xml");
 
                 // The Device section is optional: a missing node or a bad number stops reading it
                 // but keeps earlier values and does not fail the load.

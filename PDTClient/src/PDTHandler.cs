@@ -1029,7 +1029,7 @@ namespace PDTClient
 			PDTScreen.Update();
 
 			bool ErrorExit = false;
-			bool L = true;
+			bool Waiting = true;
 			do
 			{
 				// Перерисовка экрана
@@ -1053,7 +1053,7 @@ namespace PDTClient
 							Form.Close();
 						}));
 						ErrorExit = true;
-						L = false;
+						Waiting = false;
 						break;
 
 					case "1":
@@ -1070,7 +1070,7 @@ namespace PDTClient
 						{
 							Mode = ExecuteModes.Retry;
 						}
-						L = false;
+						Waiting = false;
 						break;
 
 					case "3":
@@ -1078,14 +1078,14 @@ namespace PDTClient
 						if (ErrorCode[0] != 'A' && Mode != ExecuteModes.Root)
 						{
 							Mode = ExecuteModes.Stable; 
-							L = false;
+							Waiting = false;
 						}
 						break;
 				}
 				// Cleared on every pass so the keys pressed on the error screen never reach a
 				// script variable.
 				Input = string.Empty;
-			} while (L);
+			} while (Waiting);
 
 			return ErrorExit;
 		}
