@@ -10,7 +10,7 @@ using static PDTClient.Tests.Terminal;
 namespace PDTClient.Tests
 {
     /// <summary>
-    /// The rules, branches and error paths that the jobs rest on.
+    /// The rules, branches and error paths that the client's tasks rest on.
     /// </summary>
     public class RuleTests
     {
@@ -60,7 +60,7 @@ namespace PDTClient.Tests
             using (Terminal t = new Terminal())
             {
                 Func<string> Position = () => Field(t.Handler, "TopMenuItem") + " " + Field(t.Handler, "SelMenuItem");
-                t.Show(JobTests.Menu(false, 20));
+                t.Show(ClientTests.Menu(false, 20));
                 t.Press(Keys.Up, Keys.D2);
                 Assert.Equal("0 0", Position());
                 t.Press(Keys.D5);
@@ -84,12 +84,12 @@ namespace PDTClient.Tests
         {
             using (Terminal t = new Terminal())
             {
-                t.Show(JobTests.Menu(false, 2));
+                t.Show(ClientTests.Menu(false, 2));
                 t.Press(Keys.Escape);
                 Assert.Equal(InputMode.Menu, (InputMode)Field(t.Handler, "InputMode"));
                 t.Press(Keys.Enter);
                 Assert.Equal("CHOICE=0", t.Server.Next("CHOICE"));
-                t.Show(JobTests.Menu(true, 2));
+                t.Show(ClientTests.Menu(true, 2));
                 Assert.Equal("Выход", t.Text(4));
                 t.Press(Keys.Escape);
                 Assert.Equal("CHOICE=-1", t.Server.Next("CHOICE"));

@@ -12,9 +12,9 @@ using static PDTClient.Tests.Terminal;
 namespace PDTClient.Tests
 {
     /// <summary>
-    /// One test a job of the client, run through MainForm as a user runs it.
+    /// Each task of the client, run through MainForm as a user runs it.
     /// </summary>
-    public class JobTests
+    public class ClientTests
     {
         /// <summary>
         /// A menu step whose items have the ids 0..Count-1.
